@@ -614,7 +614,7 @@ namespace Impostor
 			Transport transport = Transport.Instance;
 			transport.Parent = this;
 			transport.Initialize();
-			// Only this constructor sets up Transport and keeps the scan thread in scanThread.
+			// Only this constructor sets up Transport; the other uses the one its caller set up.
 			scanThread = new Thread(ScanForSerialDevices);
 			scanThread.Start();
 		}
@@ -631,8 +631,8 @@ namespace Impostor
 			{
 				comboBox1.SelectedIndex = 0;
 			}
-			Thread thread = new Thread(ScanForSerialDevices);
-			thread.Start();
+			scanThread = new Thread(ScanForSerialDevices);
+			scanThread.Start();
 		}
 
 		public void AddTransmitter(Transmitter device)
