@@ -170,10 +170,13 @@ namespace Impostor.Tests
 		public void Dispose()
 		{
 			running = false;
-			foreach (Form form in Get(() => Application.OpenForms.Cast<Form>().ToArray()))
+			Window.Invoke((Action)(() =>
 			{
-				form.Invoke((Action)form.Close);
-			}
+				foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+				{
+					form.Close();
+				}
+			}));
 		}
 	}
 }
