@@ -26,6 +26,9 @@ cleanup() {
 }
 trap cleanup EXIT
 
+# Namespaces left by a run that was killed go first.
+ip netns del $app 2>/dev/null
+ip netns del $units 2>/dev/null
 ip netns add $app && ip netns add $units || exit 1
 ip link add veth-app netns $app type veth peer name veth-units netns $units || exit 1
 ip -n $app addr add 10.77.0.1/24 dev veth-app
