@@ -71,7 +71,8 @@ namespace Impostor.Tests
 
 		/// <summary>
 		/// Chooses the first update window entry that fits, and starts an upload of file through
-		/// the Select Firmware button once both serial devices are listed.
+		/// the Select Firmware button once both serial devices are listed (so that no scan pass is
+		/// adding one while the button waits for the scan to end).
 		/// </summary>
 		private void Upload(Func<object, bool> device, string file)
 		{
