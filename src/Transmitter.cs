@@ -291,14 +291,14 @@ namespace Impostor
 
             settingsArray = Utilities.AddAll(settingsArray, MacAddress);
             
-            // The length byte counts characters, while the label field is always 31 bytes
-            // zero-filled after them.
-            settingsArray = Utilities.Add(settingsArray, (byte)DeviceLabel.Length);
+            // The length byte counts the characters sent, at most 31, while the label field is
+            // always 31 bytes zero-filled after them.
+            settingsArray = Utilities.Add(settingsArray, (byte)Math.Min(DeviceLabel.Length, 31));
 
             byte[] tempLabelArr = new byte[31];
-            // A label longer than 31 characters overflows tempLabelArr and throws; each char is
-            // cast straight to one byte, keeping only its low 8 bits.
-            for (int i = 0; i < DeviceLabel.ToCharArray().Length; i++)
+            // A label longer than 31 characters is cut to fit tempLabelArr; each char is cast
+            // straight to one byte, keeping only its low 8 bits.
+            for (int i = 0; i < DeviceLabel.ToCharArray().Length && i < tempLabelArr.Length; i++)
             {
                 tempLabelArr[i] = (byte)DeviceLabel.ToCharArray()[i];
             }

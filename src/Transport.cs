@@ -152,6 +152,7 @@ namespace Impostor
 
             managementSocket.Close();
             novaNetMulticastSocket.Close();
+            novaNetUnicastSocket.Close();
 
         }
 
@@ -254,8 +255,8 @@ namespace Impostor
                 // messages went missing and reset the counter
                 if (returnFrame[17-padding] == transactionNumber)
                 {
-                    // retries is only cleared on a matching reply, so a mismatched reply leaves
-                    // earlier retries counted against later messages.
+                    // retries is only cleared on a matching reply or once they run out, so a
+                    // mismatched reply leaves earlier retries counted against later messages.
                     retries = 0;
                 }
 
@@ -275,6 +276,7 @@ namespace Impostor
 
                 // Advanced even on giving up so the next message does not reuse this number.
                 transactionNumber++;
+                retries = 0;
                 return null;
 
             }
@@ -431,8 +433,9 @@ namespace Impostor
                             }
                             catch
                             {
-                                // this will occur if the message doesn't conform to NOVA NET's standard
-                                return;
+                                // this will occur if the message doesn't conform to NOVA NET's standard;
+                                // the listener goes on with the next message
+                                continue;
                             }
                         }
                     }

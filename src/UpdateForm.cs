@@ -141,8 +141,9 @@ namespace Impostor
 									{
 										"Update complete."
 									});
-									// Scanning only restarts after a successful upload. On failure
-									// no new scan thread is started here.
+									// Scanning restarts after a successful upload, and after an entry
+									// that throws (below). When an upload fails, no new scan thread is
+									// started here.
 									parent.Invoke(new StartScanningDelegate(parent.StartScanning));
 								}
 								else
@@ -162,10 +163,16 @@ namespace Impostor
 							catch (Exception)
 							{
 								MessageBox.Show("Wrong firmware for selected product.");
+								parent.Invoke(new UpdateStatusDelegate(parent.UpdateStatus), new object[]
+								{
+									-1,
+									-1
+								});
 								parent.Invoke(new UpdateStatusLabelDelegate(parent.UpdateStatusLabel), new object[]
 								{
 									"Searching for devices..."
 								});
+								parent.Invoke(new StartScanningDelegate(parent.StartScanning));
 								// The first entry that throws ends the whole update. Any .dli
 								// entries after it are not tried.
 								return;
@@ -190,6 +197,7 @@ namespace Impostor
 						RdmProgrammer.RdmProgrammer.MuteResponse muteResponse = RdmProgrammer.RdmProgrammer.MuteDevice();
 						if (muteResponse == RdmProgrammer.RdmProgrammer.MuteResponse.NoResponse)
 						{
+							RdmProgrammer.RdmProgrammer.CloseSerialPort();
 							return false;
 						}
 						// A NoResponse answer aborts. Success first switches the device into
@@ -198,11 +206,13 @@ namespace Impostor
 						{
 							if (!RdmProgrammer.RdmProgrammer.EnterBootloaderMode())
 							{
+								RdmProgrammer.RdmProgrammer.CloseSerialPort();
 								return false;
 							}
 						}
 						if (!RdmProgrammer.RdmProgrammer.EraseFlash())
 						{
+							RdmProgrammer.RdmProgrammer.CloseSerialPort();
 							return false;
 						}
 						byte[] tempBytes = memStream.GetBuffer();
@@ -222,6 +232,7 @@ namespace Impostor
 						// sent.
 						if (repeats * SerialUploader.PACKET_LENGTH != tempBytes.Length)
 						{
+							RdmProgrammer.RdmProgrammer.CloseSerialPort();
 							return false;
 						}
 						for (int i = 0; i < repeats; i++)
@@ -236,11 +247,13 @@ namespace Impostor
 							});
 							if (!RdmProgrammer.RdmProgrammer.UploadBytes(tempBytes, i * SerialUploader.PACKET_LENGTH, SerialUploader.PACKET_LENGTH))
 							{
+								RdmProgrammer.RdmProgrammer.CloseSerialPort();
 								return false;
 							}
 						}
 						if (!RdmProgrammer.RdmProgrammer.ExitBootloader())
 						{
+							RdmProgrammer.RdmProgrammer.CloseSerialPort();
 							return false;
 						}
 						RdmProgrammer.RdmProgrammer.CloseSerialPort();
@@ -270,16 +283,25 @@ namespace Impostor
 						int repeats = (int)Math.Ceiling((double)tempBytes.Length / (double)SerialUploader.PACKET_LENGTH);
 						if (repeats * SerialUploader.PACKET_LENGTH != tempBytes.Length)
 						{
+							serialPort.Close();
 							return false;
 						}
 						// This single command byte is sent before the first packet, and the reply
-						// is read and discarded. ReadChar throws after the 5000 ms ReadTimeout if
-						// the device stays silent.
+						// is read and discarded. If the device stays silent past the 5000 ms
+						// ReadTimeout, the upload fails.
 						serialPort.Write(new byte[]
 						{
 							101
 						}, 0, 1);
-						serialPort.ReadChar();
+						try
+						{
+							serialPort.ReadChar();
+						}
+						catch (TimeoutException)
+						{
+							serialPort.Close();
+							return false;
+						}
 						for (int i = 0; i < repeats; i++)
 						{
 							parent.Invoke(new UpdateStatusDelegate(parent.UpdateStatus), new object[]
@@ -291,6 +313,7 @@ namespace Impostor
 							Array.Copy(tempBytes, i * SerialUploader.PACKET_LENGTH, bytesToUpload, 0, SerialUploader.PACKET_LENGTH);
 							if (!UploadBytes(bytesToUpload))
 							{
+								serialPort.Close();
 								return false;
 							}
 						}
@@ -840,10 +863,17 @@ namespace Impostor
 					foreach (string serialNumber in devicesToRemove)
 					{
 						SerialDevice td = foundSerialDevices[serialNumber];
-						Invoke(new RemoveDeviceDelegate(RemoveDevice), new object[]
+						try
 						{
-							td
-						});
+							Invoke(new RemoveDeviceDelegate(RemoveDevice), new object[]
+							{
+								td
+							});
+						}
+						catch (InvalidOperationException)
+						{
+							// The window was closed during the pass.
+						}
 					}
 					devicesToRemove.Clear();
 				}
@@ -906,12 +936,14 @@ namespace Impostor
 					if (selected is SerialDevice)
 					{
 						// Setting the flag makes the scan loop exit. The wait below keeps the
-						// scanner and the uploader from using the same port at the same time.
+						// scanner and the uploader from using the same port at the same time, and
+						// handles the scanner's Invoke calls meanwhile so that its pass can end.
 						updateRunning = true;
 						try
 						{
 							while (scanThread.IsAlive)
 							{
+								Application.DoEvents();
 								Thread.Sleep(100);
 							}
 						}

@@ -70,14 +70,13 @@ namespace Impostor.Tests
 		}
 
 		/// <summary>
-		/// Chooses the first update window entry that fits, and starts an upload of file through
-		/// the Select Firmware button once both serial devices are listed (so that no scan pass is
-		/// adding one while the button waits for the scan to end).
+		/// Chooses the first update window entry that fits, as soon as it is listed, and starts an
+		/// upload of file through the Select Firmware button.
 		/// </summary>
 		private void Upload(Func<object, bool> device, string file)
 		{
 			ComboBox devices = Ui.Find<ComboBox>(updater, "comboBox1");
-			ui.WaitFor(() => devices.Items.Cast<object>().Count(d => d is UpdateForm.SerialDevice) == 2, "both serial devices are listed");
+			ui.WaitFor(() => devices.Items.Cast<object>().Any(device), "the device is listed");
 			ui.Get(() =>
 			{
 				devices.SelectedItem = devices.Items.Cast<object>().First(device);
@@ -136,6 +135,14 @@ namespace Impostor.Tests
 			Assert.Equal(1, LogCount("00-1A-2B-00-00-02 output power 3"));
 			Assert.Equal(1, LogCount("00-1A-2B-00-00-02 port settings 0 1 0 300 100"));
 			Assert.Equal(1, LogCount("00-1A-2B-00-00-02 restart"));
+			// A label longer than the unit's field is cut to its 31 bytes.
+			string longLabel = "Stage right, second truss, downstage";
+			ui.Get(() => label.Text = longLabel);
+			ui.Click(ui.Window, "applyButton");
+			ui.WaitFor(() => LogCount("00-1A-2B-00-00-02 restart") == 2, "the unit restarts again");
+			Assert.Equal(1, LogCount("00-1A-2B-00-00-02 label " + longLabel.Substring(0, 31)));
+			ui.Get(() => label.Text = "not applied");
+			ui.WaitFor(() => label.Text != "not applied", "the unit's new settings are shown", 90);
 		}
 
 		[Fact]
@@ -194,6 +201,11 @@ namespace Impostor.Tests
 			Upload(d => d.ToString() == "DALI Interface (1.2.3)", Ui.Crmx("00000000" + "00001235", image));
 			WaitForStatus("Update complete.");
 			Assert.Equal(image.Skip(8).ToArray(), File.ReadAllBytes(Path.Combine(Ui.Stubs, "rdm.bin")));
+			// Started at once, the next update waits while the scan lists the RDM device again.
+			byte[] raw = Ui.Image(8 + 140);
+			Upload(d => d.ToString() == "Nova TX (2.1.0)", Ui.Crmx("00000000" + "10000101", raw));
+			WaitForStatus("Update complete.");
+			Assert.Equal(raw.Skip(8).ToArray(), File.ReadAllBytes(Path.Combine(Ui.Stubs, "raw.bin")));
 		}
 	}
 }
