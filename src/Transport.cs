@@ -21,18 +21,18 @@ namespace Impostor
         private static readonly byte[] PASSWORD = new byte[] { 0x00, 0x00, 0x00, 0x00 };
 
         private string novaNetMulticastIp = "237.200.1.1";
-        private int novaNetRemoteMulticastPort = (int)60001;
-        private int novaNetLocalMulticastPort = (int)60000;
+        private int novaNetRemoteMulticastPort = 60001;
+        private int novaNetLocalMulticastPort = 60000;
 
         private System.Net.Sockets.Socket novaNetMulticastSocket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
 
-        private int novaNetRemoteUnicastPort = (int)50001;
-        private int novaNetLocalUnicastPort = (int)50000;
+        private int novaNetRemoteUnicastPort = 50001;
+        private int novaNetLocalUnicastPort = 50000;
 
         private System.Net.Sockets.Socket novaNetUnicastSocket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
 
         private string managementIp = "237.1.1.1";
-        private int managementPort = (int)37895;
+        private int managementPort = 37895;
         private static readonly byte RETRIES = 5;
 
         private System.Net.Sockets.Socket managementSocket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
@@ -469,7 +469,7 @@ namespace Impostor
 
             subnetMask = Utilities.ReverseArray(subnetMask);
 
-            bool dhcpEnabled = (buffer[170] == 0x00) ? false : true;
+            bool dhcpEnabled = buffer[170] != 0x00;
 
             byte[] labelBuffer = Utilities.SubArray(buffer, 131, 30);
 
@@ -498,7 +498,7 @@ namespace Impostor
             tx.Priority = priority;
             // Units reporting 0x0203 or higher are addressed over multicast; lower values use
             // unicast to their IP.
-            tx.Multicast = protocol >= Convert.ToInt32(0x0203) ? true : false;
+            tx.Multicast = protocol >= 0x0203;
         }
 
 
