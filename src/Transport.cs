@@ -395,16 +395,14 @@ namespace Impostor
                     {
                         Transmitter existingUnit = seenTransmitters[macAddressString];
 
-                        byte[] productId = Utilities.SubArray(buffer, 8, 2);
-                        byte[] firmwareVersion = Utilities.SubArray(buffer, 10, 2);
+                        byte[] productType = Utilities.SubArray(buffer, 8, 2);
+                        byte[] productId = Utilities.SubArray(buffer, 10, 2);
 
-                        // ProductId holds the two bytes at offset 10, not the product bytes
-                        // checked below.
-                        existingUnit.ProductId = firmwareVersion;
+                        existingUnit.ProductId = productId;
 
-                        // Only units answering with this product pair are queried and shown;
+                        // Only units answering with this product type are queried and shown;
                         // others stay in the table but never reach the form.
-                        if (productId[0] == 0x55 && productId[1] == 0x4c)
+                        if (productType[0] == 0x55 && productType[1] == 0x4c)
                         {
                             try
                             {

@@ -434,13 +434,13 @@ namespace Impostor
 					for (int i = 0; i < array.Length; i++)
 					{
 						string password = array[i];
-						FtpResponse resp2 = client.SendCommand("USER novaupdater", false);
-						if (resp2.Code == 220)
+						FtpResponse resp = client.SendCommand("USER novaupdater", false);
+						if (resp.Code == 220)
 						{
 							client.Reader.ReadLine();
 						}
-						resp2 = client.SendCommand("PASS " + password, false);
-						if (resp2.Code == 230)
+						resp = client.SendCommand("PASS " + password, false);
+						if (resp.Code == 230)
 						{
 							loginSuccess = true;
 							break;
@@ -449,8 +449,8 @@ namespace Impostor
 					if (!loginSuccess)
 					{
 						client.SendCommand("USER novatrx", false);
-						FtpResponse resp2 = client.SendCommand("PASS <ftp-password-fallback>", false);
-						if (resp2.Code == 230)
+						FtpResponse resp = client.SendCommand("PASS <ftp-password-fallback>", false);
+						if (resp.Code == 230)
 						{
 							loginSuccess = true;
 						}
@@ -714,7 +714,7 @@ namespace Impostor
 				for (int i = 0; i < ports.Length; i++)
 				{
 					string p = ports[i];
-					bool IsRdm = false;
+					bool deviceAdded = false;
 					SerialPort searchPort = new SerialPort(p);
 					searchPort.BaudRate = 115200;
 					searchPort.Parity = Parity.None;
@@ -766,8 +766,8 @@ namespace Impostor
 								tempBytes = SerialPortReadWrapper(ref searchPort, 14);
 								string serialNumber = Utilities.ArrayToString(tempBytes);
 								// Devices are keyed by serial number, so a device already known
-								// only gets its LastSeen refreshed. IsRdm stays false in that
-								// case, so the RDM probe also runs on this port.
+								// only gets its LastSeen refreshed. deviceAdded stays false in
+								// that case, so the RDM probe also runs on this port.
 								if (foundSerialDevices.ContainsKey(serialNumber))
 								{
 									foundSerialDevices[serialNumber].LastSeen = Utilities.GetCurrentUnixTime();
@@ -781,7 +781,7 @@ namespace Impostor
 									{
 										newDevice
 									});
-									IsRdm = true;
+									deviceAdded = true;
 								}
 							}
 						}
@@ -796,7 +796,7 @@ namespace Impostor
 						// it.
 						Thread.Sleep(500);
 					}
-					if (!IsRdm)
+					if (!deviceAdded)
 					{
 						try
 						{
@@ -834,7 +834,7 @@ namespace Impostor
 											{
 												newDevice
 											});
-											IsRdm = true;
+											deviceAdded = true;
 										}
 									}
 								}
@@ -862,12 +862,12 @@ namespace Impostor
 					}
 					foreach (string serialNumber in devicesToRemove)
 					{
-						SerialDevice td = foundSerialDevices[serialNumber];
+						SerialDevice staleDevice = foundSerialDevices[serialNumber];
 						try
 						{
 							Invoke(new RemoveDeviceDelegate(RemoveDevice), new object[]
 							{
-								td
+								staleDevice
 							});
 						}
 						catch (InvalidOperationException)
@@ -896,8 +896,8 @@ namespace Impostor
 				byte[] byteArr = new byte[(int)bytesToRead];
 				int bytesRead = portToReadFrom.Read(byteArr, 0, (int)bytesToRead);
 				byteArr = Utilities.SubArray(byteArr, 0, bytesRead);
-				int offset = 0;
-				return Utilities.MergeArrays(byteArr, SerialPortReadWrapper(ref portToReadFrom, (ushort)(bytesToRead - bytesRead)), ref offset);
+				int length = 0;
+				return Utilities.MergeArrays(byteArr, SerialPortReadWrapper(ref portToReadFrom, (ushort)(bytesToRead - bytesRead)), ref length);
 			}
 			catch (Exception)
 			{
@@ -950,9 +950,9 @@ namespace Impostor
 						catch (Exception)
 						{
 						}
-						SerialDevice tx2 = (SerialDevice)selected;
-						SerialUploader upload2 = new SerialUploader(tx2, path, this);
-						Thread serialThread = new Thread(upload2.SerialUpdateFromZipFile);
+						SerialDevice device = (SerialDevice)selected;
+						SerialUploader serialUpload = new SerialUploader(device, path, this);
+						Thread serialThread = new Thread(serialUpload.SerialUpdateFromZipFile);
 						serialThread.Start();
 					}
 				}
