@@ -225,7 +225,7 @@ namespace Impostor
 						byte[] modifiedBytes = new byte[tempBytes.Length - 8];
 						Array.Copy(tempBytes, 8, modifiedBytes, 0, modifiedBytes.Length);
 						tempBytes = modifiedBytes;
-						int repeats = (int)Math.Ceiling((double)tempBytes.Length / (double)SerialUploader.PACKET_LENGTH);
+						int repeats = (int)Math.Ceiling((double)tempBytes.Length / SerialUploader.PACKET_LENGTH);
 						// The image must be an exact multiple of 140 bytes. For example, 2800
 						// bytes gives 20 packets and passes. 2801 bytes rounds up to 21 packets,
 						// and 21 × 140 = 2940 ≠ 2801, so the upload is refused before anything is
@@ -280,7 +280,7 @@ namespace Impostor
 						byte[] modifiedBytes = new byte[tempBytes.Length - 8];
 						Array.Copy(tempBytes, 8, modifiedBytes, 0, modifiedBytes.Length);
 						tempBytes = modifiedBytes;
-						int repeats = (int)Math.Ceiling((double)tempBytes.Length / (double)SerialUploader.PACKET_LENGTH);
+						int repeats = (int)Math.Ceiling((double)tempBytes.Length / SerialUploader.PACKET_LENGTH);
 						if (repeats * SerialUploader.PACKET_LENGTH != tempBytes.Length)
 						{
 							serialPort.Close();
@@ -336,8 +336,7 @@ namespace Impostor
 					// returns false.
 					bytesToUpload = Utilities.Add(102, bytesToUpload);
 					serialPort.Write(bytesToUpload, 0, bytesToUpload.Length);
-					char resp = '0';
-					resp = (char)serialPort.ReadChar();
+					char resp = (char)serialPort.ReadChar();
 					if (resp == '1')
 					{
 						return true;
@@ -428,12 +427,11 @@ namespace Impostor
 					// This consumes the server greeting line before the login commands are sent.
 					client.Reader.ReadLine();
 					bool loginSuccess = false;
-					string[] array = passwords;
 					// Each password is tried in turn for the first user name. A 230 reply ends the
 					// loop. If all of them fail, one fallback account is tried.
-					for (int i = 0; i < array.Length; i++)
+					for (int i = 0; i < passwords.Length; i++)
 					{
-						string password = array[i];
+						string password = passwords[i];
 						FtpResponse resp = client.SendCommand("USER novaupdater", false);
 						if (resp.Code == 220)
 						{
@@ -808,7 +806,7 @@ namespace Impostor
 								if (resp == RdmProgrammer.RdmProgrammer.MuteResponse.Success || resp == RdmProgrammer.RdmProgrammer.MuteResponse.MultipleResponses)
 								{
 									RdmResponse info = RdmProgrammer.RdmProgrammer.GetDeviceInfo();
-									ushort productId = (ushort)(((int)info.ParameterData[2] << 8) | (int)info.ParameterData[3]);
+									ushort productId = (ushort)((info.ParameterData[2] << 8) | info.ParameterData[3]);
 									// Both ids are stored as 4661, so these devices always take
 									// the RDM upload path. The firmware version is read only when
 									// a single device answered the mute.
@@ -893,8 +891,8 @@ namespace Impostor
 			}
 			try
 			{
-				byte[] byteArr = new byte[(int)bytesToRead];
-				int bytesRead = portToReadFrom.Read(byteArr, 0, (int)bytesToRead);
+				byte[] byteArr = new byte[bytesToRead];
+				int bytesRead = portToReadFrom.Read(byteArr, 0, bytesToRead);
 				byteArr = Utilities.SubArray(byteArr, 0, bytesRead);
 				int length = 0;
 				return Utilities.MergeArrays(byteArr, SerialPortReadWrapper(ref portToReadFrom, (ushort)(bytesToRead - bytesRead)), ref length);
