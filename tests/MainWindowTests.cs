@@ -69,32 +69,10 @@ namespace Impostor.Tests
 			});
 		}
 
-		/// <summary>
-		/// Chooses the first update window entry that fits, as soon as it is listed, and starts an
-		/// upload of file through the Select Firmware button.
-		/// </summary>
-		private void Upload(Func<object, bool> device, string file)
-		{
-			ComboBox devices = Ui.Find<ComboBox>(updater, "comboBox1");
-			ui.WaitFor(() => devices.Items.Cast<object>().Any(device), "the device is listed");
-			ui.Get(() =>
-			{
-				devices.SelectedItem = devices.Items.Cast<object>().First(device);
-				return Ui.Find<Label>(updater, "statusLabel").Text = "";
-			});
-			ui.FilePath = file;
-			ui.Click(updater, "button1");
-		}
-
 		private void WaitForStatus(string status)
 		{
 			Label label = Ui.Find<Label>(updater, "statusLabel");
 			ui.WaitFor(() => label.Text == status, "the status reads " + status, 90);
-		}
-
-		private void WaitForMessage(string text)
-		{
-			ui.WaitFor(() => { lock (ui.Messages) { return ui.Messages.Contains(text); } }, "a message says " + text);
 		}
 
 		[Fact]
@@ -150,7 +128,7 @@ namespace Impostor.Tests
 		{
 			byte[] main = Ui.Image(3000);
 			byte[] radio = Ui.Image(1200);
-			Upload(d => d.ToString().StartsWith("Stage left"), Ui.Crmx("00000000" + "0021", main, radio));
+			ui.Upload(updater, d => d.ToString().StartsWith("Stage left"), Ui.Crmx("00000000" + "0021", main, radio));
 			WaitForStatus("Update complete.");
 			string stored = Path.Combine(Ui.Stubs, "ftp-10.77.0.11");
 			Assert.Equal(main, File.ReadAllBytes(Path.Combine(stored, "part0.dli")));
@@ -163,10 +141,10 @@ namespace Impostor.Tests
 			Transmitter tx = Select("00-1A-2B-00-00-02");
 			string crmx = Ui.Crmx("00000000" + "0021", Ui.Image(500));
 			tx.Dhcp = true;
-			Upload(d => d == tx, crmx);
-			WaitForMessage("Transmitter is in DHCP mode. Please deactivate DHCP and reconnect.");
+			ui.Upload(updater, d => d == tx, crmx);
+			ui.WaitForMessage("Transmitter is in DHCP mode. Please deactivate DHCP and reconnect.");
 			tx.Dhcp = false;
-			Upload(d => d == tx, crmx);
+			ui.Upload(updater, d => d == tx, crmx);
 			WaitForStatus("Searching for devices...");
 			Assert.False(Directory.Exists(Path.Combine(Ui.Stubs, "ftp-10.77.0.12")));
 		}
@@ -175,7 +153,7 @@ namespace Impostor.Tests
 		public void RawSerialUpdateSendsTheImageWhole()
 		{
 			byte[] image = Ui.Image(8 + 140 * 3);
-			Upload(d => d.ToString() == "Nova TX (2.1.0)", Ui.Crmx("00000000" + "10000101", image));
+			ui.Upload(updater, d => d.ToString() == "Nova TX (2.1.0)", Ui.Crmx("00000000" + "10000101", image));
 			WaitForStatus("Update complete.");
 			Assert.Equal(image.Skip(8).ToArray(), File.ReadAllBytes(Path.Combine(Ui.Stubs, "raw.bin")));
 		}
@@ -185,24 +163,24 @@ namespace Impostor.Tests
 		{
 			string raw = Path.Combine(Ui.Stubs, "raw.bin");
 			byte[] before = File.Exists(raw) ? File.ReadAllBytes(raw) : null;
-			Upload(d => d.ToString().StartsWith("Nova TX"), Ui.Crmx("00000000" + "10000101", Ui.Image(8 + 141)));
+			ui.Upload(updater, d => d.ToString().StartsWith("Nova TX"), Ui.Crmx("00000000" + "10000101", Ui.Image(8 + 141)));
 			WaitForStatus("Update failed.");
-			WaitForMessage("Failed to upload firmware.");
+			ui.WaitForMessage("Failed to upload firmware.");
 			Assert.Equal(before, File.Exists(raw) ? File.ReadAllBytes(raw) : null);
-			Upload(d => d.ToString().StartsWith("Nova TX"), Ui.Crmx("00000000" + "00001235", Ui.Image(8 + 140)));
+			ui.Upload(updater, d => d.ToString().StartsWith("Nova TX"), Ui.Crmx("00000000" + "00001235", Ui.Image(8 + 140)));
 			WaitForStatus("Searching for devices...");
-			WaitForMessage("Wrong firmware for selected product.");
+			ui.WaitForMessage("Wrong firmware for selected product.");
 		}
 
 		[Fact]
 		public void RdmDeviceIsListedAndUpdatedThroughItsBootloader()
 		{
 			byte[] image = Ui.Image(8 + 140 * 2);
-			Upload(d => d.ToString() == "DALI Interface (1.2.3)", Ui.Crmx("00000000" + "00001235", image));
+			ui.Upload(updater, d => d.ToString() == "DALI Interface (1.2.3)", Ui.Crmx("00000000" + "00001235", image));
 			WaitForStatus("Update complete.");
 			Assert.Equal(image.Skip(8).ToArray(), File.ReadAllBytes(Path.Combine(Ui.Stubs, "rdm.bin")));
 			// Started at once, the next update waits while the scan lists the RDM device again.
-			Upload(d => d.ToString() == "Nova TX (2.1.0)", Ui.Crmx("00000000" + "10000101", Ui.Image(8 + 140)));
+			ui.Upload(updater, d => d.ToString() == "Nova TX (2.1.0)", Ui.Crmx("00000000" + "10000101", Ui.Image(8 + 140)));
 			WaitForStatus("Update complete.");
 		}
 	}

@@ -43,11 +43,8 @@ namespace Impostor.Tests
 		{
 			ui.WaitFor(() => Listed("Nova TX (2.1.0)"), "the raw device is listed");
 			// A refused update hands the list back to the scan.
-			ComboBox devices = Ui.Find<ComboBox>(ui.Window, "comboBox1");
-			ui.Get(() => devices.SelectedItem = devices.Items.Cast<object>().First(d => d.ToString() == "Nova TX (2.1.0)"));
-			ui.FilePath = Ui.Crmx("00000000" + "00001235", Ui.Image(8 + 140));
-			ui.Click(ui.Window, "button1");
-			ui.WaitFor(() => { lock (ui.Messages) { return ui.Messages.Contains("Wrong firmware for selected product."); } }, "the firmware is refused");
+			ui.Upload(ui.Window, d => d.ToString() == "Nova TX (2.1.0)", Ui.Crmx("00000000" + "00001235", Ui.Image(8 + 140)));
+			ui.WaitForMessage("Wrong firmware for selected product.");
 			Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(Ui.Stubs, "raw.pid")))).Kill();
 			ui.WaitFor(() => !Listed("Nova TX (2.1.0)"), "the raw device is dropped");
 		}

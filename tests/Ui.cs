@@ -76,6 +76,28 @@ namespace Impostor.Tests
 			}
 		}
 
+		/// <summary>
+		/// Chooses the first update window entry that fits, as soon as it is listed, and starts an
+		/// upload of file through the Select Firmware button.
+		/// </summary>
+		public void Upload(Form updater, Func<object, bool> device, string file)
+		{
+			ComboBox devices = Find<ComboBox>(updater, "comboBox1");
+			WaitFor(() => devices.Items.Cast<object>().Any(device), "the device is listed");
+			Get(() =>
+			{
+				devices.SelectedItem = devices.Items.Cast<object>().First(device);
+				return Find<Label>(updater, "statusLabel").Text = "";
+			});
+			FilePath = file;
+			Click(updater, "button1");
+		}
+
+		public void WaitForMessage(string text)
+		{
+			WaitFor(() => { lock (Messages) { return Messages.Contains(text); } }, "a message says " + text);
+		}
+
 		public static string Crmx(string password, params byte[][] entries)
 		{
 			string path = System.IO.Path.GetTempFileName() + ".crmx";
